@@ -1,0 +1,45 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+namespace HRCompiler
+{
+    class CodeCompiler : IDisposable
+    {
+        public CodeCompiler(string FilePath, string OutputDirectory)
+        {
+            this.FilePath = FilePath;
+            this.OutputDirectory = OutputDirectory;
+        }
+
+        public bool Compile()
+        {
+            // A missing source file returns false with nothing printed.
+            if (File.Exists(FilePath))
+            {
+                using (CodeDomProvider provider = CodeDomProvider.CreateProvider("CSharp"))
+                {
+                    CompilerParameters parameters = new CompilerParameters()
+                    {
+                        GenerateInMemory = false,
+                        OutputAssembly = $"{Path.GetDirectoryName(OutputDirectory)}\\{Path.GetFileName(OutputDirectory)}"
+                    };
+                    parameters.ReferencedAssemblies.Add("HREngine.dll");
+                    parameters.ReferencedAssemblies.Add("System.Core.dll");
+                    CompilerResults res = provider.CompileAssemblyFromSource(parameters, File.ReadAllText(FilePath));
+                    foreach (var output in res.Output)
+                        Console.WriteLine(output);
+
+                    // The Errors collection also holds warnings, so a warning alone makes this
+                    // report failure.
+                    return res.Errors.Count == 0;
+                }
+            }
+            else return false;
+        }
+        public void Dispose()
+        {
+        }
+        public string FilePath { get; set; }
+        public string OutputDirectory { get; set; }
+    }
+}
