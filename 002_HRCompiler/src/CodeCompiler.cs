@@ -21,7 +21,7 @@ namespace HRCompiler
                     CompilerParameters parameters = new CompilerParameters()
                     {
                         GenerateInMemory = false,
-                        OutputAssembly = $"{Path.GetDirectoryName(OutputDirectory)}\\{Path.GetFileName(OutputDirectory)}"
+                        OutputAssembly = Path.Combine(Path.GetDirectoryName(OutputDirectory), Path.GetFileName(OutputDirectory))
                     };
                     parameters.ReferencedAssemblies.Add("HREngine.dll");
                     parameters.ReferencedAssemblies.Add("System.Core.dll");
@@ -29,9 +29,7 @@ namespace HRCompiler
                     foreach (var output in res.Output)
                         Console.WriteLine(output);
 
-                    // The Errors collection also holds warnings, so a warning alone makes this
-                    // report failure.
-                    return res.Errors.Count == 0;
+                    return !res.Errors.HasErrors;
                 }
             }
             else return false;
