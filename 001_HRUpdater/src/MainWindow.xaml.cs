@@ -127,12 +127,6 @@ namespace HRUpdater
             CurrentDownloadNode = RequiredFiles.ElementAt(0);
             RequiredFiles.RemoveAt(0);
 
-            //Delete the file if it exists!
-            if (File.Exists(CurrentDownloadNode.RelativePath))
-            {
-                File.Delete(CurrentDownloadNode.RelativePath);
-            }
-
             CurrentStatus = string.Format("Download {0}", CurrentDownloadNode.RelativePath);
             WebClient webDownloadClient = new WebClient();
             webDownloadClient.DownloadDataCompleted += new DownloadDataCompletedEventHandler(webDownloadNode_DataDownloaded);
@@ -141,8 +135,15 @@ namespace HRUpdater
 
         void webDownloadNode_DataDownloaded(object sender, DownloadDataCompletedEventArgs e)
         {
-            if (e.Error == null)
+            //Only a download whose Sha1 matches the version info replaces the file
+            if (e.Error == null && BitConverter.ToString(new SHA1CryptoServiceProvider().ComputeHash(e.Result)) == CurrentDownloadNode.Sha1)
             {
+                //Delete the file if it exists!
+                if (File.Exists(CurrentDownloadNode.RelativePath))
+                {
+                    File.Delete(CurrentDownloadNode.RelativePath);
+                }
+
                 //Create all required directories
                 FileInfo parentDirectory = new FileInfo(CurrentDownloadNode.RelativePath);
                 if (!parentDirectory.Directory.Exists)
@@ -159,6 +160,10 @@ namespace HRUpdater
                 {
                     MessageBox.Show(string.Format("Could not update file: {0}!", CurrentDownloadNode.RelativePath));
                 }
+            }
+            else
+            {
+                MessageBox.Show(string.Format("Could not update file: {0}!", CurrentDownloadNode.RelativePath));
             }
 
             //Reset current node and start a new download!
@@ -194,9 +199,10 @@ namespace HRUpdater
                 serializer.Serialize(writer, newDocument);
                 writer.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                MessageBox.Show(string.Format("Could not create version info: {0}", ex.Message));
+                Environment.Exit(1);
             }     
         }
 
@@ -209,8 +215,8 @@ namespace HRUpdater
             {
                 Node newNode = new Node();
                 var relativeUri = (new Uri(RootPath)).MakeRelativeUri(new Uri(file)).ToString();
-                newNode.RelativePath = relativeUri.Substring(relativeUri.IndexOf("/") + 1);
-                newNode.Url = string.Format("http://www.update-server.example/update/latest/{0}", newNode.RelativePath);
+                newNode.RelativePath = Uri.UnescapeDataString(relativeUri.Substring(relativeUri.IndexOf("/") + 1));
+                newNode.Url = string.Format("http://www.update-server.example/update/latest/{0}", relativeUri.Substring(relativeUri.IndexOf("/") + 1));
 
                 using (SHA1CryptoServiceProvider hashProvider = new SHA1CryptoServiceProvider())
                 {
