@@ -5,10 +5,10 @@ namespace HRCompiler
 {
     class CodeCompiler : IDisposable
     {
-        public CodeCompiler(string FilePath, string OutputDirectory)
+        public CodeCompiler(string FilePath, string OutputPath)
         {
             this.FilePath = FilePath;
-            this.OutputDirectory = OutputDirectory;
+            this.OutputPath = OutputPath;
         }
 
         public bool Compile()
@@ -21,7 +21,7 @@ namespace HRCompiler
                     CompilerParameters parameters = new CompilerParameters()
                     {
                         GenerateInMemory = false,
-                        OutputAssembly = Path.Combine(Path.GetDirectoryName(OutputDirectory), Path.GetFileName(OutputDirectory))
+                        OutputAssembly = Path.Combine(Path.GetDirectoryName(OutputPath), Path.GetFileName(OutputPath))
                     };
                     parameters.ReferencedAssemblies.Add("HREngine.dll");
                     parameters.ReferencedAssemblies.Add("System.Core.dll");
@@ -38,6 +38,6 @@ namespace HRCompiler
         {
         }
         public string FilePath { get; set; }
-        public string OutputDirectory { get; set; }
+        public string OutputPath { get; set; }
     }
 }
