@@ -145,10 +145,10 @@ namespace HRUpdater
                 }
 
                 //Create all required directories
-                FileInfo parentDirectory = new FileInfo(CurrentDownloadNode.RelativePath);
-                if (!parentDirectory.Directory.Exists)
+                FileInfo targetFile = new FileInfo(CurrentDownloadNode.RelativePath);
+                if (!targetFile.Directory.Exists)
                 {
-                    parentDirectory.Directory.Create();
+                    targetFile.Directory.Create();
                 }
 
                 //Write the buffer to the file system
