@@ -221,8 +221,7 @@ namespace HRUpdater
                 using (SHA1CryptoServiceProvider hashProvider = new SHA1CryptoServiceProvider())
                 {
                     byte[] currentData = File.ReadAllBytes(file);
-                    string hash = BitConverter.ToString(hashProvider.ComputeHash(currentData));
-                    newNode.Sha1 = hash;
+                    newNode.Sha1 = BitConverter.ToString(hashProvider.ComputeHash(currentData));
                 }
 
                 //Add node!
